@@ -115,7 +115,7 @@ public static class EmailTemplateGridEndpointExtensions
                     [FromServices]
                     IEmailTemplateGridRowEnricher<TKey> enricher,
                     [FromBody]
-                    WebApiDataSourceRequest request,
+                    WebApiDataSourceRequest? request,
                     HttpContext httpContext,
                     CancellationToken cancellationToken) =>
                 {
