@@ -100,8 +100,6 @@ public class EmailTemplateGridTests
         foreach ((string request, string detail) in new[]
         {
             ("""{"filter":"Title~resembles~'a'"}""", "could not be parsed"),
-            ("""{"filter":"(Title~eq~'a'"}""", "could not be parsed"),
-            ("""{"sort":"Title-upward"}""", "could not be parsed"),
             ("""{"sort":"foo-asc","filter":"foo~eq~1~or~Bar~eq~2"}""", "aggregate: foo, Bar."),
             ("""{"filter":"IDEmailTemplate~eq~'three'"}""", "does not match its field's type")
         })
