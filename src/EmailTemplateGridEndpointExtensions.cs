@@ -106,7 +106,7 @@ public static class EmailTemplateGridEndpointExtensions
 
         // Slashes are trimmed off the prefix before "/Grid" is appended. For example,
         // "/api/templates/" becomes "api/templates/Grid", and an empty prefix gives "/Grid".
-        RouteHandlerBuilder? endpoint = endpoints
+        RouteHandlerBuilder endpoint = endpoints
 .MapPost(
                 apiOptions.RoutePrefix.Trim('/') + "/" + RouteTemplate,
                 async (
@@ -169,7 +169,7 @@ public static class EmailTemplateGridEndpointExtensions
                                 new DataSourceRequest
                                 {
                                     Filters = dataSourceRequest.Filters,
-                                    Sorts = new List<Kendo.Mvc.SortDescriptor>(),
+                                    Sorts = new List<SortDescriptor>(),
                                     Groups = new List<GroupDescriptor>(),
                                     Aggregates = new List<AggregateDescriptor>()
                                 },
